@@ -1,0 +1,82 @@
+using CyviRel.VAF.Configuration;
+using System.Collections.Generic;
+
+namespace CyviRel.Common.Settings
+{
+	/// <summary>
+	/// This class handles communication with the vault about the settings
+	/// </summary>
+	internal class RemoteVaultSettingsManager : SettingsManager<SettingsGroup>
+	{
+		protected struct GroupDefinition
+		{
+			public GroupDefinition(CyviRelAPI.MFNamedValueType nvt, string @namespace, string key)
+			{
+				this.Nvt = nvt;
+				this.Namespace = @namespace;
+				this.Key = key;
+			}
+			public CyviRelAPI.MFNamedValueType Nvt { get; }
+			public string Namespace { get; }
+			public string Key { get; }
+		}
+
+		protected static readonly Dictionary<SettingsGroup, GroupDefinition> supportedSettingGroups
+			= new Dictionary<SettingsGroup, GroupDefinition>
+			{
+				{SettingsGroup.External, new GroupDefinition(CyviRelAPI.MFNamedValueType.MFExternalSystemConfiguration, "CyviRel.Settings", "configuration") }
+			};
+
+		/// <summary>
+		/// Read the settings from the vault. Always reads all the settings.
+		/// </summary>
+		/// <param name="vault"></param>
+		public void LoadSettingsFromVault(CyviRelAPI.Vault vault)
+		{
+			// Cache named values
+			var vaultSettings = new Dictionary<CyviRelAPI.MFNamedValueType, Dictionary<string, CyviRelAPI.NamedValues>>();
+
+			foreach (SettingsGroup keygroup in supportedSettingGroups.Keys)
+			{
+				var nvt = supportedSettingGroups[keygroup].Nvt;
+				var ns = supportedSettingGroups[keygroup].Namespace;
+				var key = supportedSettingGroups[keygroup].Key;
+
+				if (!vaultSettings.ContainsKey(nvt))
+				{
+					vaultSettings.Add(nvt, new Dictionary<string, CyviRelAPI.NamedValues>());
+				}
+				if (!vaultSettings[nvt].ContainsKey(ns))
+				{
+					vaultSettings[nvt].Add(ns, vault.NamedValueStorageOperations.GetNamedValues(nvt, ns));
+				}
+
+
+				string keyValue = vaultSettings[nvt][ns][key]?.ToString();
+
+				if (keyValue != null)
+				{
+					SetSettingsIntoCache(keygroup, keyValue);
+				}
+			}
+
+			vaultSettings.Clear();
+		}
+
+		public void LoadSettingsFromVault(CyviRelAPI.Vault vault, SettingsGroup groupid)
+		{
+
+			if (supportedSettingGroups.ContainsKey(groupid))
+			{
+				var nvt = supportedSettingGroups[groupid].Nvt;
+				var ns = supportedSettingGroups[groupid].Namespace;
+				var key = supportedSettingGroups[groupid].Key;
+
+				var NVs = vault.NamedValueStorageOperations.GetNamedValues(nvt, ns);
+
+				var settings = NVs[key].ToString();
+				SetSettingsIntoCache(groupid, settings);
+			}
+		}
+	}
+}

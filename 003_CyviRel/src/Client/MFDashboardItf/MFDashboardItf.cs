@@ -60,6 +60,26 @@ namespace CyviRel.Client.MFDashboardItf
 
 
 	//
+	// Declaration of public structures.
+	//
+
+	[ComVisible(true)]
+	public struct SSRSParameterInfo
+	{
+	}
+
+	[ComVisible(true)]
+	public struct SSRSParameterValue
+	{
+	}
+
+	[ComVisible(true)]
+	public struct SSRSParameterValueFixedArray
+	{
+	}
+
+
+	//
 	// Declaration of public interfaces.
 	//
 

@@ -14,6 +14,8 @@ namespace CyviRelAPI
 		MFUserDefinedValue = 1,
 		MFSystemAdminConfiguration = 2,
 		MFAdminConfiguration = 3,
+		MFNamedValueTypeNoncontentVaultRelated = 4,
+		MFNamedValueTypeVaultSpecific = 5,
 		MFSettingsNamedValue = 8
 	}
 

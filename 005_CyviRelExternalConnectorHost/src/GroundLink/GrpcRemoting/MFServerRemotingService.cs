@@ -1,5 +1,6 @@
 using Grpc.Core;
 using CyviRel.VAF.Configuration;
+using CyviRel.ExternalConnectorHost.RemotingServices;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using CyviRel.Common;
 using CyviRel.VAF.Configuration.AdminConfigurations;
-using CyviRel.VAF.Configuration.Domain;
 using CyviRel.VAF.Configuration.JsonEditor;
 using CyviRel.VAF.Configuration.JsonMapping;
 using CyviRel.VaultSettingsManager;

@@ -13,6 +13,9 @@ namespace CyviRel.Tests
 	{
 		class Connection : IRepositoryConnection
 		{
+			public IRepositoryConnectorDeclaration Declaration => null;
+			public bool CanOpenSessions => false;
+			public ConnectionInfo GetConnectionInfo() => null;
 		}
 
 		static RemoteConnectionInfo Info( string id ) => new RemoteConnectionInfo

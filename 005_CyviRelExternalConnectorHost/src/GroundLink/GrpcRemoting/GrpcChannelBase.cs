@@ -253,15 +253,15 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 			{
 				connections.Add(connection);
 			}
-			connection.MessageReceived += (sender, e) =>
-			{
-				// Should be done async to not to block the response sent above in OnRequestReceived
-				Task.Run(() => OnMessageReceived((IGrpcRemotingConnection)sender, e.Message));
-			};
 			connection.Closed += (sender, e) =>
 			{
 				// Should be done async to not to block the response sent above in OnRequestReceived
 				Task.Run(() => OnConnectionClosed(e));
+			};
+			connection.MessageReceived += (sender, e) =>
+			{
+				// Should be done async to not to block the response sent above in OnRequestReceived
+				Task.Run(() => OnMessageReceived((IGrpcRemotingConnection)sender, e.Message));
 			};
 			Connected?.Invoke(this, new GrpcConnectionEventArgs(connection));
 		}

@@ -174,6 +174,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
         private string ResolveConnectionIdFromRequestUri(string requestUri)
 		{
 			var connectionId = "";
+			requestUri = "/" + requestUri.TrimStart('/');
 			if (requestUri.StartsWith("/"))
 			{
 				var uriParts = requestUri.Split('/');

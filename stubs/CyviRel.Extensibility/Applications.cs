@@ -42,7 +42,7 @@ namespace CyviRel.Extensibility.Applications
 	}
 
 	/// <summary>What the host tells an application about itself and its vault.</summary>
-	public interface IApplicationContext
+	public partial interface IApplicationContext
 	{
 		Guid Guid { get; }
 

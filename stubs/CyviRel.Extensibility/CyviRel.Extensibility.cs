@@ -14,7 +14,7 @@ namespace CyviRel.Extensibility.Applications
     }
 
     /// <summary>The host's services for a vault application.</summary>
-    public interface IServerAccess
+    public partial interface IServerAccess
     {
         /// <summary>The host's operations on the repository connectors of the vault.</summary>
         ExternalRepositories.IRepositoryConnectorOperations RepositoryConnectors { get; }
@@ -60,7 +60,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
 
     /// <summary>The serializable declaration of a repository connector.</summary>
     [Serializable]
-    public class SerializableRepositoryConnectorDeclaration : IRepositoryConnectorDeclaration
+    public partial class SerializableRepositoryConnectorDeclaration : IRepositoryConnectorDeclaration
     {
         /// <summary>The name shown for the connector.</summary>
         public string DisplayName { get; set; }

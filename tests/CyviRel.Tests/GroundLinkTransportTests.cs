@@ -157,7 +157,7 @@ namespace CyviRel.Tests
 		[Theory]
 		[InlineData( false )]
 		[InlineData( true )]
-		public void WrongOrMissingSharedSecretIsRefusedWithPermissionDenied( bool vaultListener )
+		public async Task WrongOrMissingSharedSecretIsRefusedWithPermissionDenied( bool vaultListener )
 		{
 			using ( var cloud = new CloudEnd( vaultListener ) )
 				foreach ( var secret in new[] { "wrong", null } )
@@ -167,8 +167,8 @@ namespace CyviRel.Tests
 					client.Disconnected += ( s, e ) => closed.TrySetResult( e.Exception );
 					client.Connect( new GrpcClientChannelSettings { NetworkAddress = "127.0.0.1", Endpoint = cloud.Port, Secure = false, SharedSecret = secret } );
 
-					Assert.True( closed.Task.Wait( 15000 ) );
-					Assert.Equal( StatusCode.PermissionDenied, Assert.IsType<RpcException>( closed.Task.Result.GetBaseException() ).StatusCode );
+					Assert.Same( closed.Task, await Task.WhenAny( closed.Task, Task.Delay( 15000 ) ) );
+					Assert.Equal( StatusCode.PermissionDenied, Assert.IsType<RpcException>( ( await closed.Task ).GetBaseException() ).StatusCode );
 					Assert.Empty( cloud.Channel.GetConnections() );
 				}
 		}

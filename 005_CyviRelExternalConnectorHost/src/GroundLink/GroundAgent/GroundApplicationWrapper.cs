@@ -20,6 +20,7 @@ using CyviRel.VAF.Configuration;
 using CyviRel.VAF.Configuration.Domain;
 using CyviRel.VAF.Configuration.Domain.ClientDirective;
 using CyviRel.VAF.Configuration.Interfaces.Domain;
+using CyviRel.VAF.Configuration.JsonAdaptation;
 using CyviRelAPI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -83,7 +84,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
 
         public static string GetRealFileName(FileDownloadInfo fdi )
         {
-            if (fdi == FileDownloadInfo.M_EXTENSIBILITY)
+            if (fdi == FileDownloadInfo.Extensibility)
                 return "CyviRel.Extensibility.dll";
 
             throw new ArgumentOutOfRangeException("fdi");
@@ -91,7 +92,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
 
         public static string GetCachedFileName(FileDownloadInfo fdi)
         {
-            if (fdi == FileDownloadInfo.M_EXTENSIBILITY)
+            if (fdi == FileDownloadInfo.Extensibility)
                 return "cloud.Extensibility.dll";
 
             throw new ArgumentOutOfRangeException("fdi");
@@ -930,7 +931,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
             ////
             // Try to get dll's from cloudAgent
             //
-            if (CloudVersionDownload(cloudAgent, cloudVersion, FileDownloadInfo.M_EXTENSIBILITY))
+            if (CloudVersionDownload(cloudAgent, cloudVersion, FileDownloadInfo.Extensibility))
                 success = true;
 
             // Stop-start server if any download was success

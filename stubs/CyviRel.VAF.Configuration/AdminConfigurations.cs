@@ -27,7 +27,11 @@ namespace CyviRel.VAF.Configuration.AdminConfigurations
 		GetDomain,
 		GetConfiguration,
 		SaveConfiguration,
-		Validate
+		Validate,
+		ReadConfiguration,
+		WriteConfiguration,
+		GetStatusSummary,
+		GetDashboard
 	}
 
 	/// <summary>
@@ -137,13 +141,19 @@ namespace CyviRel.VAF.Configuration.AdminConfigurations
 				case BuiltInDomainCommand.GetDomain:
 					return JsonConvert.SerializeObject( this.GetDomain( context, nodeLocation ) );
 				case BuiltInDomainCommand.GetConfiguration:
+				case BuiltInDomainCommand.ReadConfiguration:
 					return nodeLocation.Node.GetConfiguration( context );
 				case BuiltInDomainCommand.SaveConfiguration:
+				case BuiltInDomainCommand.WriteConfiguration:
 					if( args.Length == 0 )
 						throw new ArgumentException( "SaveConfiguration needs the configuration to save." );
 					return JsonConvert.SerializeObject( this.SaveConfiguration( context, nodeLocation, args[ 0 ] ) );
 				case BuiltInDomainCommand.Validate:
-					return JsonConvert.SerializeObject( nodeLocation.Node.Validate( context, args.Length > 0 ? args[ 0 ] : null ) );
+					return JsonConvert.SerializeObject( this.Validate( context, nodeLocation, args.Length > 0 ? args[ 0 ] : null ) );
+				case BuiltInDomainCommand.GetStatusSummary:
+					return JsonConvert.SerializeObject( this.GetStatusSummary( context, nodeLocation ) );
+				case BuiltInDomainCommand.GetDashboard:
+					return this.GetDashboard( context, nodeLocation );
 				default:
 					throw new NotSupportedException( "The built-in command " + command + " is not handled." );
 			}
@@ -175,6 +185,7 @@ namespace CyviRel.VAF.Configuration.AdminConfigurations
 					domain.Commands.Add( command );
 				}
 			}
+			this.DescribeServiceNode( context, nodeLocation, domain );
 			return domain;
 		}
 

@@ -57,7 +57,8 @@ namespace CyviRel.VAF.Configuration.Domain
 			None = 0,
 			HasConfiguration = 1,
 			HasCommands = 2,
-			HasSubDomains = 4
+			HasSubDomains = 4,
+			HasDashboard = 8
 		}
 
 		[JsonProperty( "id" )]
@@ -125,7 +126,8 @@ namespace CyviRel.VAF.Configuration.Domain
 	[JsonConverter( typeof( StringEnumConverter ) )]
 	public enum ValidationFindingType
 	{
-		Error
+		Error,
+		Warning
 	}
 
 	/// <summary>

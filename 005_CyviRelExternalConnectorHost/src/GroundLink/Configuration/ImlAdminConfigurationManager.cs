@@ -198,5 +198,11 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.Configuration
 			var text = json["text"].Value<string>();
 			return base.SaveConfiguration(context, nodeLocation, text);
 		}
+
+		public override IEnumerable<ValidationFinding> Validate(IConfigurationRequestContext context, DomainNodeLocation nodeLocation, string configuration)
+		{
+			var json = Newtonsoft.Json.Linq.JObject.Parse(configuration);
+			return base.Validate(context, nodeLocation, json["configuration"]?.Value<string>());
+		}
 	}
 }

@@ -244,6 +244,6 @@ namespace CyviRel.GroundLink
         /// <summary>
         /// Indicates the extensibility.
         /// </summary>
-        Extensibility
+        Extensibility, FileDetailEntry
     };
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.GroundLink;
-using CyviRel.GroundLink.CloudAgent;
 using CyviRel.GroundLink.RepositoryAgent;
 
 namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
@@ -146,7 +145,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
             this.RemoteApp = null;
             // Clears remote references held by the service info before the rebuild, so the new
             // connection objects do not carry links to the unreachable service.
-            this.ServiceInfo.ClearRemoteConnectionReferences();
+            lock (connections) this.ServiceInfo.ClearRemoteConnectionReferences();
             UpdateConnections();
         }
 

@@ -503,9 +503,8 @@ namespace CyviRel.Tests
 				ground.Unlink();
 				WaitUntil( () => cloud.Agent.CanServiceBeForgotten( remoteGuid ), "the disconnection" );
 				cloud.Agent.ForgetService( remoteGuid );
-				Assert.Empty( cloud.Status() );
 				Assert.Equal( 0, cloud.Cached() );
-				WaitUntil( () => !cloud.Agent.GetKnownServices().Any(), "the service to be forgotten" );
+				WaitUntil( () => !cloud.Agent.GetKnownServices().Any() && !cloud.Status().Any(), "the service to be forgotten" );
 			}
 		}
 

@@ -127,7 +127,8 @@ namespace CyviRel.VAF.Configuration.Domain
 	public enum ValidationFindingType
 	{
 		Error,
-		Warning
+		Warning,
+		Exception
 	}
 
 	/// <summary>

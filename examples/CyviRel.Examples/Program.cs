@@ -23,6 +23,7 @@ namespace CyviRel.Examples
 			Add( "definitions", "definitions", Definitions.Run );
 			Add( "vault-settings", "vault-settings <request>... (each a JSON array [domain, command, args...])", VaultSettings.Run );
 			Add( "metadata-sync", "metadata-sync <file>", MetadataSync.Run );
+			Add( "groundlink", "groundlink [--vault-listener]", GroundLink.Run );
 			AddParts();
 			if( args.Length == 0 || !Commands.TryGetValue( args[ 0 ], out var command ) )
 			{

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using CyviRel.Common.Types;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.ExternalRepositories;
@@ -207,16 +208,17 @@ namespace CyviRel.Tests
 		[Theory]
 		[InlineData( "" )]
 		[InlineData( " --vault-listener" )]
-		public void TheLinkRunsEndToEndAcrossTwoProcesses( string listener )
+		public async Task TheLinkRunsEndToEndAcrossTwoProcesses( string listener )
 		{
 			using( var run = RunExamples( "groundlink" + listener, false ) )
 			{
 				var output = run.StandardOutput.ReadToEndAsync();
-				var exited = run.WaitForExit( 120 * 1000 );
-				if( !exited )
+				var finished = await Task.WhenAny( output, Task.Delay( 120 * 1000 ) ) == output;
+				if( !finished )
 					run.Kill();
-				Assert.True( exited, "groundlink did not finish: " + ( output.Wait( 1000 ) ? output.Result : "" ) );
-				var text = output.Result;
+				Assert.True( finished, "groundlink did not finish." );
+				var text = await output;
+				run.WaitForExit();
 				Assert.True( run.ExitCode == 0, text );
 
 				// Registered with the cloud, which lists the sample's service as connected and
@@ -409,8 +411,8 @@ namespace CyviRel.Tests
 					WaitUntil( () => connects == 1, "the link" );
 					Assert.False( string.IsNullOrEmpty( client.CloudAgent.VersionRequest() ) );
 				}
-				WaitUntil( () => disconnects == 1 && !client.IsConnected, "the drop" );
-				Assert.NotNull( client.LastError );
+				WaitUntil( () => disconnects == 1 && client.LastError != null, "the drop" );
+				Assert.False( client.IsConnected );
 
 				using( new CloudProcess( vaultGuid, vaultServerPort, linkPort ) )
 				{
@@ -456,7 +458,7 @@ namespace CyviRel.Tests
 					Assert.True( client.IsConnected );
 
 					// Once nothing arrives within the keep-alive interval, the link is closed.
-					WaitUntil( () => disconnects == 1, "the close", 10 );
+					WaitUntil( () => disconnects == 1 && client.LastError != null, "the close", 10 );
 					Assert.Contains( "Ping", client.LastError );
 				}
 			}

@@ -19,6 +19,7 @@ using CyviRel.VAF.Configuration.Domain;
 using CyviRelAPI;
 using Newtonsoft.Json;
 using Xunit;
+using static CyviRel.Tests.LinkTestHelpers;
 
 namespace CyviRel.Tests
 {
@@ -35,15 +36,6 @@ namespace CyviRel.Tests
 		const MFNamedValueType ConfigurationType = MFNamedValueType.MFConfigurationValue;
 		const string DomainsNamespace = ConfigurationDomain.DefaultNamespaces.ConnectorDomains;
 
-		static int FreePort()
-		{
-			var listener = new TcpListener( IPAddress.Loopback, 0 );
-			listener.Start();
-			var port = ( (IPEndPoint) listener.LocalEndpoint ).Port;
-			listener.Stop();
-			return port;
-		}
-
 		static bool Accepts( int port )
 		{
 			try
@@ -57,16 +49,6 @@ namespace CyviRel.Tests
 			catch( SocketException )
 			{
 				return false;
-			}
-		}
-
-		static void WaitUntil( Func<bool> condition, string what )
-		{
-			var until = DateTime.Now.AddSeconds( 20 );
-			while( !condition() )
-			{
-				Assert.True( DateTime.Now < until, "Timed out waiting for " + what + "." );
-				Thread.Sleep( 50 );
 			}
 		}
 
@@ -136,7 +118,7 @@ namespace CyviRel.Tests
 					{
 						return false;
 					}
-				}, "the agent to stop" );
+				}, "the agent to stop", 20 );
 				this.Agent = null;
 			}
 
@@ -240,7 +222,7 @@ namespace CyviRel.Tests
 				this.channel.Connect(
 					new GrpcClientChannelSettings { NetworkAddress = "127.0.0.1", Endpoint = cloud.Port, Secure = false, SharedSecret = Secret },
 					new Dictionary<string, string> { [ CustomHeaders.RemotingServerId ] = this.Info.RemotingId } );
-				WaitUntil( () => cloud.Server.ConnectionActive( this.Info.RemotingId ), "the link" );
+				WaitUntil( () => cloud.Server.ConnectionActive( this.Info.RemotingId ), "the link", 20 );
 			}
 
 			public void Unlink() => this.channel.Disconnect();
@@ -398,7 +380,7 @@ namespace CyviRel.Tests
 				// A new application: its services come after the reinitialization delay.
 				ground.Register( cloud );
 				Assert.Empty( cloud.Status() );
-				WaitUntil( () => cloud.Status().Any( s => s.IsConnected ), "the remote service" );
+				WaitUntil( () => cloud.Status().Any( s => s.IsConnected ), "the remote service", 20 );
 				Assert.Same( cloud.Vault, ground.LastVault );
 
 				var status = cloud.Status().Single();
@@ -429,7 +411,7 @@ namespace CyviRel.Tests
 
 				// The link drops: the service is out of reach and answers from what it knew.
 				ground.Unlink();
-				WaitUntil( () => !cloud.Status().Single().IsConnected, "the disconnection" );
+				WaitUntil( () => !cloud.Status().Single().IsConnected, "the disconnection", 20 );
 				var connection = service.CreateRepositoryConnection( context, "c1" );
 				Assert.False( connection.CanOpenSessions );
 				Assert.Equal( "Connection c1", connection.GetConnectionInfo().Name );
@@ -466,7 +448,7 @@ namespace CyviRel.Tests
 				cloud.Start();
 				ground.Link( cloud );
 				ground.Register( cloud );
-				WaitUntil( () => cloud.Cached() == 3, "the reinitialization" );
+				WaitUntil( () => cloud.Cached() == 3, "the reinitialization", 20 );
 
 				// Each service's definition, in the cloud's GUIDs: the supplied one, else its entry.
 				var status = cloud.Status().ToDictionary( s => s.Name );
@@ -493,7 +475,7 @@ namespace CyviRel.Tests
 				cloud.Start();
 				ground.Link( cloud );
 				ground.Register( cloud );
-				WaitUntil( () => cloud.Cached() == 1, "the remote service" );
+				WaitUntil( () => cloud.Cached() == 1, "the remote service", 20 );
 				var remoteGuid = cloud.Status().Single().RemoteGuid;
 
 				Assert.False( cloud.Agent.CanServiceBeForgotten( remoteGuid ) );
@@ -501,10 +483,10 @@ namespace CyviRel.Tests
 				Assert.Equal( ErrorStrings.GroundLink_CannotForgetConnectedApp, e.Message );
 
 				ground.Unlink();
-				WaitUntil( () => cloud.Agent.CanServiceBeForgotten( remoteGuid ), "the disconnection" );
+				WaitUntil( () => cloud.Agent.CanServiceBeForgotten( remoteGuid ), "the disconnection", 20 );
 				cloud.Agent.ForgetService( remoteGuid );
 				Assert.Equal( 0, cloud.Cached() );
-				WaitUntil( () => !cloud.Agent.GetKnownServices().Any() && !cloud.Status().Any(), "the service to be forgotten" );
+				WaitUntil( () => !cloud.Agent.GetKnownServices().Any() && !cloud.Status().Any(), "the service to be forgotten", 20 );
 			}
 		}
 
@@ -519,7 +501,7 @@ namespace CyviRel.Tests
 				cloud.Start();
 				ground.Link( cloud );
 				ground.Register( cloud );
-				WaitUntil( () => cloud.Cached() == 1, "the remote service" );
+				WaitUntil( () => cloud.Cached() == 1, "the remote service", 20 );
 				var remoteGuid = cloud.Status().Single().RemoteGuid;
 
 				cloud.Stop();
@@ -564,7 +546,7 @@ namespace CyviRel.Tests
 				// services; the host's next one fails with a timeout.
 				Assert.Throws<TimeoutException>( () => cloud.Host.RepositoryConnectors.NotifyVaultStructureChange() );
 				release.Set();
-				WaitUntil( () => cloud.Status().Any( s => s.IsConnected ), "the first reinitialization" );
+				WaitUntil( () => cloud.Status().Any( s => s.IsConnected ), "the first reinitialization", 20 );
 			}
 		}
 	}

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using CyviRel.Common.Types;
@@ -22,6 +20,7 @@ using CyviRelAPI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static CyviRel.Tests.LinkTestHelpers;
 using Strings = CyviRel.ExternalConnectorHost.Strings;
 
 namespace CyviRel.Tests
@@ -40,25 +39,6 @@ namespace CyviRel.Tests
 
 		static readonly string Examples = Path.GetFullPath( Path.Combine( Path.GetDirectoryName( typeof( GroundAgentTests ).Assembly.Location ),
 			"..", "..", "..", "..", "..", "examples", "CyviRel.Examples", "bin", "Debug", "net48", "CyviRel.Examples.exe" ) );
-
-		static int FreePort()
-		{
-			var listener = new TcpListener( IPAddress.Loopback, 0 );
-			listener.Start();
-			var port = ( (IPEndPoint) listener.LocalEndpoint ).Port;
-			listener.Stop();
-			return port;
-		}
-
-		static void WaitUntil( Func<bool> condition, string what, int seconds = 30 )
-		{
-			var until = DateTime.Now.AddSeconds( seconds );
-			while( !condition() )
-			{
-				Assert.True( DateTime.Now < until, "Timed out waiting for " + what + "." );
-				Thread.Sleep( 50 );
-			}
-		}
 
 		/// <summary>Runs the examples' program with the arguments; the process is killed when disposed.</summary>
 		static Process RunExamples( string arguments, bool input )

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -15,6 +13,7 @@ using CyviRel.Host;
 using CyviRel.Tests.LinkClient;
 using Grpc.Core;
 using Xunit;
+using static CyviRel.Tests.LinkTestHelpers;
 
 namespace CyviRel.Tests
 {
@@ -126,15 +125,6 @@ namespace CyviRel.Tests
 			public void DeactivateGroundLinkListener() { }
 			public void SendGroundLinkMessage( uint connectionId, byte[] messageData ) => this.Sent.Add( Tuple.Create( connectionId, messageData ) );
 			public void CloseGroundLinkConnection( uint connectionId ) => this.Closed.Add( connectionId );
-		}
-
-		static int FreePort()
-		{
-			var listener = new TcpListener( IPAddress.Loopback, 0 );
-			listener.Start();
-			var port = ( (IPEndPoint) listener.LocalEndpoint ).Port;
-			listener.Stop();
-			return port;
 		}
 
 		static readonly string SizeError = Regex.Escape( ErrorStrings.MessageSizeExceeded ).Replace( "\\{0}", "\\d+" ).Replace( "\\{1}", "16384" );

@@ -82,9 +82,10 @@ namespace CyviRelAPI
 	{
 		private readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
+		/// <summary>The value of the name; null for a name that has none.</summary>
 		public object this[ string name ]
 		{
-			get { return this.values[ name ]; }
+			get { object value; this.values.TryGetValue( name, out value ); return value; }
 			set { this.values[ name ] = value; }
 		}
 

@@ -208,6 +208,9 @@ namespace CyviRel.Tests
 			/// <summary>The vault of the last operation context the cloud gave.</summary>
 			public Vault LastVault;
 
+			/// <summary>Runs when the cloud tells the application to disconnect.</summary>
+			public Action OnDisconnect;
+
 			public ServiceDouble Add( string name, params string[] connectionIds )
 			{
 				var service = new ServiceDouble( this.Info.ApplicationGuid, name, connectionIds );
@@ -263,9 +266,7 @@ namespace CyviRel.Tests
 				return result;
 			}
 
-			public void Disconnect()
-			{
-			}
+			public void Disconnect() => this.OnDisconnect?.Invoke();
 
 			public string ExecuteExtensionMethodWithAccessCheck( IOperationContext operationContext, IExtensionMethodTarget target, string instance, string method, string input )
 			{
@@ -519,6 +520,28 @@ namespace CyviRel.Tests
 				var refreshed = cloud.Status().Single();
 				Assert.True( refreshed.IsConnected );
 				Assert.Equal( remoteGuid, refreshed.RemoteGuid );
+			}
+		}
+
+		[Fact]
+		public void StoppingTellsTheRegisteredApplicationsBeforeTheServerStops()
+		{
+			using( var cloud = new Cloud() )
+			using( var ground = new Ground() )
+			{
+				cloud.WriteSettings( enabled: true, reinitializationDelay: 3600 );
+				var agent = cloud.Start().Agent;
+				ground.Register( cloud );
+				bool? listening = null;
+				ground.OnDisconnect = () =>
+				{
+					Thread.Sleep( 500 );
+					listening = agent.IsServerListening();
+				};
+
+				cloud.Stop();
+				Assert.True( listening );
+				Assert.False( agent.IsServerListening() );
 			}
 		}
 

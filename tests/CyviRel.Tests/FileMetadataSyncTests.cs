@@ -105,6 +105,20 @@ namespace CyviRel.Tests
 			Assert.Null( unsupported.GetNode( SettingsGroup.Server, "MFServer" ) );
 			Assert.Null( unsupported.GetNode( SettingsGroup.Client, "Stored" ) );
 			Assert.Equal( 2, calls );
+
+			// A vault without the client's value: the server's settings load all the same, and a
+			// vault without any value leaves the group out.
+			var serverOnly = new Vault();
+			var values = new NamedValues();
+			values[ "configuration" ] = "{\"MFServer\":{}}";
+			serverOnly.NamedValueStorageOperations.SetNamedValues( MFNamedValueType.MFSettingsNamedValue, "CyviRel.Settings", values );
+			var partial = new RemoteVaultSettingsManager();
+			partial.LoadSettingsFromVault( serverOnly );
+			Assert.NotNull( partial.GetNode( SettingsGroup.Server, "MFServer" ) );
+			Assert.Null( partial.GetNode( SettingsGroup.Client, "Stored" ) );
+			var empty = new RemoteVaultSettingsManager();
+			empty.LoadSettingsFromVault( new Vault(), SettingsGroup.Server );
+			Assert.Null( empty.GetNode( SettingsGroup.Server, "MFServer" ) );
 		}
 
 		[Fact]

@@ -408,6 +408,38 @@ namespace CyviRel.Tests
 			}
 		}
 
+		/// <summary>Runs at once what is scheduled without a delay.</summary>
+		class AtOnce : Debouncer
+		{
+			public override void Schedule( Action action, int delayMilliseconds )
+			{
+				if( delayMilliseconds == 0 )
+					action();
+			}
+		}
+
+		/// <summary>Stops the client while it makes the cloud agent, which then answers in this process.</summary>
+		class StoppingOperations : RemotingServicesOperations
+		{
+			public GroundLinkRemotingClient Client;
+
+			public override T CreateRemoteObject<T>( string uri )
+			{
+				this.Client.Stop();
+				return (T) (object) new CyviRel.ExternalConnectorHost.GroundLink.CloudAgent.CloudAgentApplication();
+			}
+		}
+
+		[Fact]
+		public void TheRemotingClientStoppedWhileConnectingKeepsNoCloudAgent()
+		{
+			var operations = new StoppingOperations();
+			var client = operations.Client = new GroundLinkRemotingClient( null, null, operations, new AtOnce() );
+			client.Start( Channel( Guid.NewGuid(), FreePort() ) );
+			Assert.False( client.IsRunning );
+			Assert.False( client.IsConnected );
+		}
+
 		[Fact]
 		public void TheRemotingClientKeepsALinkWhosePingTimedOutWhileMessagesArrive()
 		{

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using CyviRel.ExternalConnectorHost;
@@ -161,6 +163,39 @@ namespace CyviRel.Tests
 					Assert.Equal( StatusCode.PermissionDenied, Assert.IsType<RpcException>( ( await closed.Task ).GetBaseException() ).StatusCode );
 					Assert.Empty( cloud.Channel.GetConnections() );
 				}
+		}
+
+		[Fact]
+		public void AConnectionOpensWithABinaryHeaderBesideItsTextHeaders()
+		{
+			using ( var cloud = new CloudEnd( false ) )
+			{
+				var channel = new Channel( "127.0.0.1", cloud.Port, ChannelCredentials.Insecure );
+				var call = new IRPCGroundLink.IRPCGroundLinkClient( channel ).OpenGroundLinkChannel( new Metadata
+				{
+					{ CustomHeaders.SharedKey, Secret },
+					{ CustomHeaders.RemotingServerId, "ground" },
+					{ "x-trace-bin", new byte[] { 1, 2 } }
+				} );
+				try
+				{
+					WaitUntil( () => cloud.Channel.GetConnection( "ground" ) != null, "the connection", 15 );
+				}
+				finally
+				{
+					call.Dispose();
+					channel.ShutdownAsync().Wait();
+				}
+			}
+		}
+
+		[Fact]
+		public void MessageHeadersHoldOnlyTheTypesOfTransportHeaders()
+		{
+			var headers = new TransportHeaders();
+			headers[ "x-version" ] = new Version( 1, 2 );
+			var request = GroundLinkMessage.Deserialize( GroundLinkMessage.CreateRequest( "ground/1.rem", headers, new MemoryStream() ).Serialize() );
+			Assert.Throws<SerializationException>( () => request.RawHeaders );
 		}
 
 		[Fact]

@@ -418,7 +418,32 @@ namespace CyviRel
 
 		private static BinaryFormatter Serializer
 		{
-			get { return new BinaryFormatter(); }
+			get { return new BinaryFormatter { Binder = new TransportHeadersBinder() }; }
+		}
+
+		/// <summary>
+		/// Lets the headers bring only the types that transport headers are made of: the headers
+		/// with their list or table, its entries and comparers. Any other type is refused.
+		/// </summary>
+		private sealed class TransportHeadersBinder : SerializationBinder
+		{
+			private static readonly string[] headerTypes =
+			{
+				"System.Runtime.Remoting.Channels.TransportHeaders",
+				"System.Collections.ArrayList",
+				"System.Collections.DictionaryEntry",
+				"System.Collections.Hashtable",
+				"System.Collections.CaseInsensitiveComparer",
+				"System.Collections.CaseInsensitiveHashCodeProvider",
+				"System.Globalization.CompareInfo"
+			};
+
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				if (Array.IndexOf(headerTypes, typeName) < 0)
+					throw new SerializationException("Ground link message headers may not hold " + typeName + ".");
+				return typeof(object).Assembly.GetType(typeName);
+			}
 		}
 
 		public ITransportHeaders RawHeaders

@@ -17,10 +17,20 @@ namespace CyviRel.ExternalConnectorHost.ExternalObjectTypeHosting
         bool fetchOne;
         int columnOrdinalExtId;
         string externalId;
+        ExternalObjectTypeConnector connector;
 
         public ExternalObjectTypeConnection(IExternalObjectTypeConnection connection)
         {
             this.ConnectionHandle = RemoteRef.Wrap(connection);
+        }
+
+        /// <summary>
+        /// A connection cached by its connector, which forgets it when it is closed.
+        /// </summary>
+        public ExternalObjectTypeConnection(ExternalObjectTypeConnector connector, IExternalObjectTypeConnection connection)
+            : this(connection)
+        {
+            this.connector = connector;
         }
 
         #region IExternalObjectTypeConnection Members
@@ -393,6 +403,8 @@ namespace CyviRel.ExternalConnectorHost.ExternalObjectTypeHosting
         {
             try
             {
+                // A closed connection is no longer handed out by its connector.
+                this.connector?.RemoveConnection(this);
                 ClearEnumerator();
                 Connection.CloseConnection();
                 // Released after closing so the remote connection is still reachable while

@@ -36,14 +36,18 @@ namespace CyviRel.ExternalConnectorHost.ExternalObjectTypeHosting
 
         public void Start(Vault adminVault, INativeConverter nativeConverter, IRemoteDomainMap domainMap, IEnumerable<Tuple<VaultApplicationInfo, RemoteRef<Extensibility.Applications.IService>>> factoryServices)
         {
-            // Start may run again; the earlier cancellation source is disposed and replaced, while
-            // plugins already added are kept, so a repeated start can add duplicates for the same
-            // guid.
+            // Start may run again; the earlier cancellation source is disposed and replaced, and
+            // the plugins of the earlier start are released, so each guid is registered once.
             if(this.stop != null)
             {
                 this.stop.Dispose();
             }
             this.stop = new CancellationTokenSource();
+            foreach (var m in plugins)
+            {
+                m.Item3.Dispose();
+            }
+            plugins.Clear();
         
             foreach (var item in factoryServices)
             {

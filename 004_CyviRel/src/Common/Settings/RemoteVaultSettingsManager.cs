@@ -57,7 +57,7 @@ namespace CyviRel.Common.Settings
 					{
 						vaultNamedValues[nvt].Add(@namespace, vault.NamedValueStorageOperations.GetNamedValues(nvt, @namespace));
 					}
-					mstrJsonSettings = vaultNamedValues[nvt][@namespace][key].ToString();
+					mstrJsonSettings = vaultNamedValues[nvt][@namespace][key]?.ToString();
 				}
 
 				if (mstrJsonSettings != null)
@@ -89,7 +89,7 @@ namespace CyviRel.Common.Settings
 					MFAPI.MFNamedValueType nvt = groupDefinition.Nvt;
 					string @namespace = groupDefinition.Namespace;
 					string key = groupDefinition.Key;
-					mstrJsonSettings = vault.NamedValueStorageOperations.GetNamedValues(nvt, @namespace)[key].ToString();
+					mstrJsonSettings = vault.NamedValueStorageOperations.GetNamedValues(nvt, @namespace)[key]?.ToString();
 				}
 			}
 

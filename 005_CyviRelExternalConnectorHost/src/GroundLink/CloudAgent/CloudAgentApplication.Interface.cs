@@ -241,11 +241,14 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
         private void ReinitializeRemoteApplications()
         {
             // Remove services slated for removal.
-            foreach (var service in servicesToForget)
+            lock (servicesToForget)
             {
-                remoteServices.TryRemove(service.Guid, out var _);
+                foreach (var service in servicesToForget)
+                {
+                    remoteServices.TryRemove(service.Guid, out var _);
+                }
+                servicesToForget.Clear();
             }
-            servicesToForget.Clear();
 
             SafeLock.Lock(serviceRegistrationLock, 25 * 1000, () =>
             {
@@ -254,9 +257,9 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
 
                 // Every registered app is reinitialized. The restore step below covers every known
                 // service, not only the ones reinitialized here.
-                foreach (var info in remoteApps.Keys)
+                foreach (var app in remoteApps)
                 {
-                    ReinitializeRemoteApplication(info, remoteApps[info].Target);
+                    ReinitializeRemoteApplication(app.Key, app.Value.Target);
                 }
 
                 // After registering all services, we may have overridden existing service
@@ -487,12 +490,20 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
             var tasks = new List<Task>();
             foreach (var appRef in remoteApps.Values)
             {
-                System.Threading.Tasks.Task.Run(() =>
+                tasks.Add(System.Threading.Tasks.Task.Run(() =>
                 {
                     GrpcRemoting.RemoteCallControl.Quick(() => appRef.Target.Disconnect());
-                });
+                }));
             }
-            System.Threading.Tasks.Task.WaitAll(tasks.ToArray());
+            try
+            {
+                System.Threading.Tasks.Task.WaitAll(tasks.ToArray());
+            }
+            catch (AggregateException)
+            {
+                // An application that cannot be told (its link is gone, or the call timed out)
+                // does not hold up the stop.
+            }
         }
 
         public virtual void DisconnectServices(
@@ -863,7 +874,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
                 // The service is dropped from the cache right away. It leaves memory when the
                 // immediate reinitialization runs.
                 Cache.ForgetServices(PermanentVault, forget);
-                servicesToForget.Add(forget);
+                lock (servicesToForget) servicesToForget.Add(forget);
 
                 ScheduleReinitialization(0 /* delay seconds */);
             }
@@ -886,7 +897,9 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
                 }
 
                 // Services waiting to be forgotten are hidden from status results.
-                if (!servicesToForget.Contains(service))
+                bool forgotten;
+                lock (servicesToForget) forgotten = servicesToForget.Contains(service);
+                if (!forgotten)
                 {
                     yield return GetStatusInfoForRemoteService(service);
                 }

@@ -30,7 +30,8 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
             {
                 // Returns a snapshot copy so callers can enumerate while UpdateConnections clears
                 // and refills the list under its lock.
-                return connections.ToArray();
+                lock (connections)
+                    return connections.ToArray();
             }
         }
 

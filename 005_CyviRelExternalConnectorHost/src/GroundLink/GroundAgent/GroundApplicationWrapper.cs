@@ -272,6 +272,9 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
                 var nvs = this.PermanentVault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFNamedValueTypeNoncontentVaultRelated, ConfigurationDomain.DefaultNamespaces.ConnectorDomains);
 
                 var result = new Dictionary<RemoteServiceInfo, IRepositoryConnectorService>();
+                // The connection list is cleared once, so with several connector services the
+                // dashboard lists the connections of them all.
+                ConnectorInfo.Connections.Clear();
                 foreach( var service in this.RemoteApp.Services )
                 {
                     if( service is IRepositoryConnectorService rcs )
@@ -284,10 +287,6 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
                         if (nvs.Contains(sikey))
                             si.DomainDefinition = nvs.Value[sikey] as string;
 
-                        // The connection list is cleared per connector service, so with several
-                        // connector services the dashboard keeps only the last service's
-                        // connections.
-                        ConnectorInfo.Connections.Clear();
                         //Connections
                         foreach (var connection in si.Connections)
                         {

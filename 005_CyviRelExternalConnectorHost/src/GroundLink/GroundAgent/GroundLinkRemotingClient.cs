@@ -199,8 +199,16 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
 
 				Logger?.Info(Strings.GroundLink_ConnectedToVault);
 
-				this.CloudAgent = new CyviRel.GroundLink.CloudAgent(agent);
-				ScheduleNextKeepAlive();
+				lock(channelLock)
+				{
+					// Stop may have run meanwhile: a stopped client keeps no cloud agent.
+					if(!IsRunning)
+					{
+						return;
+					}
+					this.CloudAgent = new CyviRel.GroundLink.CloudAgent(agent);
+					ScheduleNextKeepAlive();
+				}
 			}
 			catch(Exception ex)
 			{

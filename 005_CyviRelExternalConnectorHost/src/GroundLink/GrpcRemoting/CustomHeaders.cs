@@ -15,7 +15,8 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 		public const string MaxMessageSize = "cyvirel-max-message-size";
 
 		/// <summary>
-		/// A null metadata gives an empty dictionary. A repeated key makes Dictionary.Add throw.
+		/// A null metadata gives an empty dictionary. Binary entries are skipped. A repeated key makes
+		/// Dictionary.Add throw.
 		/// </summary>
 		public static Dictionary<string,string> MetadataToDictionary( Metadata metadata )
 		{
@@ -23,7 +24,8 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 
 			if ( metadata != null )
 				foreach ( var entry in metadata )
-					dict.Add( entry.Key, entry.Value );
+					if ( !entry.IsBinary )
+						dict.Add( entry.Key, entry.Value );
 
 			return dict;
 		}

@@ -50,7 +50,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 			lock (statusLock)
 			{
 				if (IsConnected)
-					throw new System.InvalidCastException("Already connected!");
+					throw new System.InvalidOperationException("Already connected!");
 
 				if (!string.IsNullOrEmpty(settings?.SharedSecret))
 				{

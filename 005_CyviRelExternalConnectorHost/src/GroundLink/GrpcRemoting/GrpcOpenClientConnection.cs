@@ -131,11 +131,10 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 
 		public void SendMessage(GroundLinkMessage message)
 		{
-			if (IsClosed)
-				throw new InvalidOperationException(ErrorStrings.GroundLink_ConnectionClosed);
-
 			lock (this)
 			{
+				if (IsClosed)
+					throw new InvalidOperationException(ErrorStrings.GroundLink_ConnectionClosed);
 				responseStream.WriteAsync(message).Wait();
 			}
 		}

@@ -211,7 +211,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 		{
 			// Save the result. This will tell the caller.
 			if ( completionSource.TrySetResult( response ) )
-				this.Finished = DateTime.Now;
+				this.SetFinished();
 		}
 
 		/// <summary>

@@ -74,8 +74,11 @@ namespace CyviRel.Common.Settings
 
 				var NVs = vault.NamedValueStorageOperations.GetNamedValues(nvt, ns);
 
-				var settings = NVs[key].ToString();
-				SetSettingsIntoCache(groupid, settings);
+				var settings = NVs[key]?.ToString();
+				if (settings != null)
+				{
+					SetSettingsIntoCache(groupid, settings);
+				}
 			}
 		}
 	}

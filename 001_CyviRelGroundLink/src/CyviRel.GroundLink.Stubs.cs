@@ -497,7 +497,11 @@ namespace CyviRel.GroundLink
     public void ClearRemoteConnectionReferences()
     {
       // Only the connection references are cleared; the serialized info stays so the entries can
-      // still be listed. This throws if Connections is null.
+      // still be listed. A null Connections has nothing to clear.
+      if( Connections == null )
+      {
+        return;
+      }
       for( int i = 0; i < Connections.Count; i++ )
       {
         Tuple< string, IRepositoryConnection > decl = Connections[ i ];
@@ -582,18 +586,21 @@ namespace CyviRel.GroundLink
     public RemoteServiceInfo Clone()
     {
       // The connection list is copied but its tuples are shared, so both instances point to the
-      // same connection objects. Version, Description, Publisher and DomainDefinition are not
-      // copied.
+      // same connection objects; a null list stays null.
       return new RemoteServiceInfo
       {
         VaultGuid = VaultGuid,
         VaultName = VaultName,
         ApplicationGuid = ApplicationGuid,
         ApplicationName = ApplicationName,
+        Version = Version,
+        Description = Description,
+        Publisher = Publisher,
         Guid = Guid,
         Name = Name,
         RemoteGuid = RemoteGuid,
-        Connections = Connections.Select( t => t ).ToList()
+        DomainDefinition = DomainDefinition,
+        Connections = Connections?.Select( t => t ).ToList()
       };
     }
   }

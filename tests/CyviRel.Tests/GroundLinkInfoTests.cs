@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.GroundLink;
 using Xunit;
@@ -58,6 +60,21 @@ namespace CyviRel.Tests
 			Assert.Equal( service.ApplicationGuid.ToString( "N" ) + "." + service.Guid.ToString( "N" ), key );
 			Assert.Equal( 65, key.Length );
 			Assert.Empty( new RemoteServiceInfo { Connections = null }.GetConnections() );
+
+			// Read back by its data contract it has no connection list: it clears and clones, and
+			// the clone keeps the service's description and domain definition.
+			service.Publisher = "publisher";
+			service.DomainDefinition = "definition";
+			var serializer = new DataContractSerializer( typeof( RemoteServiceInfo ) );
+			var stream = new MemoryStream();
+			serializer.WriteObject( stream, service );
+			stream.Position = 0;
+			var read = (RemoteServiceInfo) serializer.ReadObject( stream );
+			read.ClearRemoteConnectionReferences();
+			var copy = read.Clone();
+			Assert.Null( copy.Connections );
+			Assert.Equal( "publisher", copy.Publisher );
+			Assert.Equal( "definition", copy.DomainDefinition );
 			Assert.Equal( "x", new RemoteConnectionInfo { Id = "x" }.Name );
 		}
 

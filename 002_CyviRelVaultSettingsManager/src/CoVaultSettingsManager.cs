@@ -27,8 +27,9 @@ namespace CyviRel.VaultSettingsManager
 
 		public CoVaultSettingsManager()
 		{
-			// Each instance adds another handler to the AppDomain, and the handler is never
-			// removed.
+			// The handler is static: removing it before adding keeps one in the AppDomain, however
+			// many instances are made.
+			AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomainAssemblyResolve);
 			AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomainAssemblyResolve);
 			this.licensedFeatures = new Dictionary<ProductFeature, bool>();
 		}

@@ -188,9 +188,9 @@ namespace CyviRel.VaultSettingsManager.Schema.VaultSettings.Search.Indexing.Inde
         public int? ObjectDeletionBatchSize { get; set; }
 
 		/// <summary>
-		/// IndexObjectData and UseIndexedObjectData default to true in the editor, but they are
-		/// plain bools with EmitDefaultValue = false. An unchecked box is therefore left out of
-		/// ServerJson instead of being written as false.
+		/// IndexObjectData and UseIndexedObjectData default to true in the editor. Being nullable
+		/// with EmitDefaultValue = false, an unset value is left out of ServerJson, and an
+		/// unchecked box is written as false.
 		/// </summary>
 		[DataMember( Name="indexObjectData", EmitDefaultValue = false, Order = 99 )]
 		[JsonConfEditor(
@@ -201,7 +201,7 @@ namespace CyviRel.VaultSettingsManager.Schema.VaultSettings.Search.Indexing.Inde
 		)]
 
 		[JsonMapping( "ServerJson", "$.MFServer.Indices[*].IndexObjectData" )]
-		public bool IndexObjectData { get; set; }
+		public bool? IndexObjectData { get; set; }
 
 		[DataMember( Name="useIndexedObjectData", EmitDefaultValue = false, Order = 99 )]
 		[JsonConfEditor(
@@ -212,7 +212,7 @@ namespace CyviRel.VaultSettingsManager.Schema.VaultSettings.Search.Indexing.Inde
 		)]
 
 		[JsonMapping( "ServerJson", "$.MFServer.Indices[*].UseIndexedObjectData" )]
-		public bool UseIndexedObjectData { get; set; }
+		public bool? UseIndexedObjectData { get; set; }
 
 		/// <summary>
 		/// This field is shown only while a value for doNotSend is already present, using the same

@@ -27,7 +27,7 @@ namespace CyviRel.FileMetadataSync
 			AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender, ResolveEventArgs args)
 			{
 				string folderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-				string assemblyName = args.Name.Substring(0, args.Name.IndexOf(','));
+				string assemblyName = args.Name.Split(',')[0];
 				string assemblyPath = Path.Combine(folderPath, assemblyName + ".dll");
 
 				if (System.IO.File.Exists(assemblyPath))

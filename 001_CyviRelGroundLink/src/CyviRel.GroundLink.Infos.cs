@@ -600,7 +600,7 @@ namespace CyviRel.GroundLink
         Name = Name,
         RemoteGuid = RemoteGuid,
         DomainDefinition = DomainDefinition,
-        Connections = Connections?.Select( t => t ).ToList()
+        Connections = Connections?.ToList()
       };
     }
   }

@@ -13,7 +13,7 @@ namespace CyviRel.VaultSettingsManager.JsonTargets
 		/// <summary>
 		/// Name's type
 		/// </summary>
-		public const MFNamedValueType Type = (MFNamedValueType)8;
+		public const MFNamedValueType Type = MFNamedValueType.MFSettingsNamedValue;
 
 		/// <summary>
 		/// Name's namespace
@@ -97,7 +97,7 @@ namespace CyviRel.VaultSettingsManager.JsonTargets
 			{
 				// BACKWARD COMPATIBILITY:
 				// Load and migrate MF Server settings
-				var values = Vault.NamedValueStorageOperations.GetNamedValues((MFNamedValueType)8, "MFServerSettings");
+				var values = Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSettingsNamedValue, "MFServerSettings");
 				if (values.Contains(Key))
 				{
 					string serverSettings = values[Key] as string;

@@ -107,8 +107,7 @@ namespace CyviRel.VaultSettingsManager
 
 		public string GetClientSettings(Vault vault, long userId)
 		{
-			var json = new ClientJson(vault).LoadJson();
-			return json;
+			return new ClientJson(vault).LoadJson();
 		}
 
 		private static Assembly CurrentDomainAssemblyResolve(object sender, ResolveEventArgs args)

@@ -241,8 +241,7 @@ namespace CyviRel.VaultSettingsManager.JsonTargets
 		{
 			// Create the map and populate the values.
 			var generator = this.GetMapGenerator();
-			var map = generator.Generate(typeof(TSource), this.Name);
-			return map;
+			return generator.Generate(typeof(TSource), this.Name);
 		}
 
 

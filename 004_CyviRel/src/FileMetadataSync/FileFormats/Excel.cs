@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using System.Runtime.InteropServices;
 
 using CyviRel.Common;
+using CyviRel.Common.Definitions;
 using CyviRel.Common.Settings;
 
 using MFAPI = CyviRelAPI;
@@ -39,7 +40,7 @@ namespace CyviRel.FileMetadataSync.FileFormats
 				}
 				else
 				{
-					RegValue ovrStackSize = RegistryHelper.ReadRegValue(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryHelper.enumRegistryAccessFlags.Reg32, "Software\\Motive\\CyviRel\\20.2.8777.3\\Server\\MFServer\\PDFConverter\\Excel", "CalculationStackSize");
+					RegValue ovrStackSize = RegistryHelper.ReadRegValue(RegistryHelper.HKEY_LOCAL_MACHINE, RegistryHelper.enumRegistryAccessFlags.Reg32, "Software\\Motive\\CyviRel\\" + VersionInfo.M_VERSION_STRING + "\\Server\\MFServer\\PDFConverter\\Excel", "CalculationStackSize");
 					if (null != ovrStackSize)
 						stackSize = Int64.Parse("" + ovrStackSize.GetValue());
 				}

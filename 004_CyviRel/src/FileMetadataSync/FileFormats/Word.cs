@@ -9,6 +9,7 @@ using Aspose.Words.Properties;
 using Microsoft.Win32;
 
 using CyviRel.Common;
+using CyviRel.Common.Definitions;
 using CyviRel.Common.Settings;
 
 using MFAPI = CyviRelAPI;
@@ -140,7 +141,7 @@ namespace CyviRel.FileMetadataSync.FileFormats
 			}
 			else
 			{
-				opts.ReadFromRegistry(string.Format("Software\\Motive\\CyviRel\\{0}\\Server\\MFServer\\VaultOptions\\{1}\\FileMetadataSync\\Word", "20.2.8777.3", (vault as MFAPI.IVault).GetGUID()));
+				opts.ReadFromRegistry(string.Format("Software\\Motive\\CyviRel\\{0}\\Server\\MFServer\\VaultOptions\\{1}\\FileMetadataSync\\Word", VersionInfo.M_VERSION_STRING, vault.GetGUID()));
 			}
 
 			// The thread culture is switched for the update so that value formatting and ToString
@@ -238,7 +239,7 @@ namespace CyviRel.FileMetadataSync.FileFormats
 			// pass finds no difference.
 			foreach (KeyValuePair<string, string> variable in doc.Variables)
 			{
-				string key = variable.Key.ToString();
+				string key = variable.Key;
 				if (key.StartsWith(CYVIREL_REFERENCE_PREFIX, StringComparison.InvariantCultureIgnoreCase))
 					names.Add(key);
 			}

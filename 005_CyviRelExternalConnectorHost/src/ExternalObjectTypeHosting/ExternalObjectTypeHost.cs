@@ -128,11 +128,11 @@ namespace CyviRel.ExternalConnectorHost.ExternalObjectTypeHosting
         {
             stop.Cancel();
             // remove all existing domain definitions
-            var guidFilter = "CyviRel.Configuration.ConnectorDomains";
+            var connectorDomainsNamespace = "CyviRel.Configuration.ConnectorDomains";
             // Reads the stored names first so that all values in that namespace are removed in one
             // call.
-            var oldDomains = permanentVault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFConfigurationValue, guidFilter);
-            permanentVault.NamedValueStorageOperations.RemoveNamedValues(MFNamedValueType.MFConfigurationValue, guidFilter, oldDomains.Names);
+            var oldDomains = permanentVault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFConfigurationValue, connectorDomainsNamespace);
+            permanentVault.NamedValueStorageOperations.RemoveNamedValues(MFNamedValueType.MFConfigurationValue, connectorDomainsNamespace, oldDomains.Names);
         }
 
         public void InvalidateConnections(IOperationContext operationContext, IExternalObjectTypeService serviceCbn, IApplicationContext applicationContextCbn, Guid applicationGuid, bool recreate)

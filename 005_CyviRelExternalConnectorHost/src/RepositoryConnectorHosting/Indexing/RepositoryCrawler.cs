@@ -126,25 +126,25 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting.Indexing
 			get
 			{
 				// The value is in hours and is used when the options are absent or not positive.
-				var defaultRefreshPeriodInHours = 23;
+				var refreshPeriodInHours = 23;
 
 				if ( this.folderCrawlerOptionsRef != null
 					&& this.folderCrawlerOptionsRef.Target.RefreshPeriodInHours > 0)
 				{
-					defaultRefreshPeriodInHours = this.folderCrawlerOptionsRef.Target.RefreshPeriodInHours;
+					refreshPeriodInHours = this.folderCrawlerOptionsRef.Target.RefreshPeriodInHours;
 				}
 
 				// return 1 min refresh period if FastRefresh debug option is enabled, needed for testing.
 				if ( this.FastRefresh )
 				{
-					return defaultRefreshPeriodInHours;
+					return refreshPeriodInHours;
 				}
 
 				// This guards the conversion to minutes against overflow. For example, 23 hours
 				// gives 1380 minutes, and values from int.MaxValue / 60 upward give int.MaxValue.
-				if ( defaultRefreshPeriodInHours < int.MaxValue / 60 )
+				if ( refreshPeriodInHours < int.MaxValue / 60 )
 				{
-					return defaultRefreshPeriodInHours * 60;
+					return refreshPeriodInHours * 60;
 				}
 				return int.MaxValue;
 			}

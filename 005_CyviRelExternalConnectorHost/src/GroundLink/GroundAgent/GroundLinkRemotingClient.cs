@@ -186,9 +186,9 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
 			try
 			{
 				var connHeaders = new Dictionary<string, string>();
-				connHeaders["cyvirel-groundlink-vault"] = this.settings.VaultGuid;
-				connHeaders["cyvirel-groundlink-service"] = "ExternalConnector";
-				connHeaders["cyvirel-remoting-server-id"] = remotingOps.GetServerIdentity();
+				connHeaders[CustomHeaders.TargetVault] = this.settings.VaultGuid;
+				connHeaders[CustomHeaders.TargetService] = "ExternalConnector";
+				connHeaders[CustomHeaders.RemotingServerId] = remotingOps.GetServerIdentity();
 
 				channel.Connect(this.settings, connHeaders);
 				var cloudAgentUri = channel.GetChannelUri() + "/" + "CloudAgent.rem";

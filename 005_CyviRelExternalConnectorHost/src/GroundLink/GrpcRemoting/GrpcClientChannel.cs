@@ -57,7 +57,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 					if (headers == null)
 						headers = new Dictionary<string, string>();
 
-					headers.Add("cyvirel-groundlink-sharedkey", settings.SharedSecret);
+					headers.Add(CustomHeaders.SharedKey, settings.SharedSecret);
 				}
 
 				try

@@ -138,7 +138,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 		{
 			if (
 				this.settings?.SharedSecrets != null
-				&& e.Headers.TryGetValue("cyvirel-groundlink-sharedkey", out var key)
+				&& e.Headers.TryGetValue(CustomHeaders.SharedKey, out var key)
 				&& this.settings.SharedSecrets.Contains(key))
 				return;
 

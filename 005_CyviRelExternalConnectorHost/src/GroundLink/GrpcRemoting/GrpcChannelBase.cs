@@ -158,9 +158,9 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 		protected virtual void CreateInboundRequestSinkProviderChain()
 		{
 			ServerSinkProviderChain = new BinaryServerFormatterSinkProvider(GetProviderProperties(), null);
-			for (var sink = ServerSinkProviderChain; sink != null; sink = sink.Next)
+			for (var provider = ServerSinkProviderChain; provider != null; provider = provider.Next)
 			{
-				sink.GetChannelData(DataStore);
+				provider.GetChannelData(DataStore);
 			}
 		}
 
@@ -171,9 +171,9 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 		{
 			ClientSinkProviderChain = new BinaryClientFormatterSinkProvider(GetProviderProperties(), null);
 
-			var sink = ClientSinkProviderChain;
-			for (; sink.Next != null; sink = sink.Next) { }
-			sink.Next = new GrpcOutboundRequestSinkProvider();
+			var provider = ClientSinkProviderChain;
+			for (; provider.Next != null; provider = provider.Next) { }
+			provider.Next = new GrpcOutboundRequestSinkProvider();
 		}
 
 		#region Sink management
@@ -203,9 +203,9 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 		{
 			if (inboundSink == null)
 			{
-				var sinkStack = ChannelServices.CreateServerChannelSinkChain(ServerSinkProviderChain, this);
+				var sinkChain = ChannelServices.CreateServerChannelSinkChain(ServerSinkProviderChain, this);
 
-				inboundSink = new GrpcInboundRequestSink(sinkStack);
+				inboundSink = new GrpcInboundRequestSink(sinkChain);
 			}
 			return inboundSink;
 		}

@@ -23,7 +23,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 		public Dictionary<string, string> Headers { get; private set; }
 
 		/// <summary>
-		/// Creates a new instance of args from Gr.Core.
+		/// Creates a new instance of args from Grpc.Core.
 		/// </summary>
 		/// <param name="context">The context.</param>
 		public GrpcAuthenticationEventArgs( ServerCallContext context )

@@ -179,8 +179,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 			if (nextMessageTask.IsFaulted)
 			{
 				// Abort due to error.
-				Exception ex = nextMessageTask.Exception;
-				this.Close(ex);
+				this.Close(nextMessageTask.Exception);
 				return;
 			}
 			else if (nextMessageTask.IsCanceled)

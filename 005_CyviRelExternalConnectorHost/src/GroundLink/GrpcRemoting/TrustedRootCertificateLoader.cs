@@ -29,11 +29,11 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GrpcRemoting
 				if ( includeMetadataComments )
 				{
 					// These lines begin with "#" so they sit outside the PEM markers.
-					buffer.AppendLine( "# Issuer: " + cert.Issuer.ToString() );
-					buffer.AppendLine( "# Subject: " + cert.Subject.ToString() );
-					buffer.AppendLine( "# Label: " + cert.FriendlyName.ToString() );
-					buffer.AppendLine( "# Serial: " + cert.SerialNumber.ToString() );
-					buffer.AppendLine( "# SHA1 Fingerprint: " + cert.GetCertHashString().ToString() );
+					buffer.AppendLine( "# Issuer: " + cert.Issuer );
+					buffer.AppendLine( "# Subject: " + cert.Subject );
+					buffer.AppendLine( "# Label: " + cert.FriendlyName );
+					buffer.AppendLine( "# Serial: " + cert.SerialNumber );
+					buffer.AppendLine( "# SHA1 Fingerprint: " + cert.GetCertHashString() );
 				}
 
 				// Save to stream.

@@ -99,8 +99,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
         /// </summary>
         public virtual string VersionRequest()
         {
-            CyviRelAPI.IMFilesVersion version = PermanentVault.GetServerVersionOfVault();
-            return version.Display;
+            return PermanentVault.GetServerVersionOfVault().Display;
         }
 
         /// <summary>
@@ -153,14 +152,14 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
                 }
             }
 
-            long fileBits = 0;
+            long creationFileTime = 0;
             var fileInfo = new System.IO.FileInfo(fileName);
             if (fileInfo != null)
-                fileBits = fileInfo.CreationTime.ToFileTimeUtc();
+                creationFileTime = fileInfo.CreationTime.ToFileTimeUtc();
 
             return new CyviRel.GroundLink.BinaryResponse
             {
-                Created = fileBits.ToString(),
+                Created = creationFileTime.ToString(),
                 Content = System.IO.File.ReadAllBytes(fileName)
             };
         }
@@ -397,13 +396,13 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
         /// Only keys that existed before reinitialization and belong to one of the given services
         /// are written back. If there are none, nothing is written or logged.
         /// </summary>
-        private void RestoreConflictedConfigurationEntries(CyviRelAPI.NamedValues preExistingEntries, IEnumerable<GroundLinkRepositoryService> remoteServices)
+        private void RestoreConflictedConfigurationEntries(CyviRelAPI.NamedValues preExistingEntries, IEnumerable<GroundLinkRepositoryService> services)
         {
             var conflicted = new CyviRelAPI.NamedValues();
             var restored = new List<string>();
 
             // For each reinit'd service, see if a configuration key was overridden.
-            foreach (var service in remoteServices)
+            foreach (var service in services)
             {
                 var key = service.GetDefaultDomainDefinitionKey();
 
@@ -850,8 +849,8 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
 
         public bool CanServiceBeForgotten(Guid remoteServiceGuid)
         {
-            var canForget = GetKnownServices().FirstOrDefault(s => s.ServiceInfo.RemoteGuid == remoteServiceGuid);
-            return CanServiceBeForgotten(canForget);
+            var service = GetKnownServices().FirstOrDefault(s => s.ServiceInfo.RemoteGuid == remoteServiceGuid);
+            return CanServiceBeForgotten(service);
         }
 
         private bool CanServiceBeForgotten(GroundLinkRepositoryService service)
@@ -863,18 +862,18 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.CloudAgent
 
         public void ForgetService(Guid remoteServiceGuid)
         {
-            remoteServices.TryGetValue(remoteServiceGuid, out var forget);
-            if (forget == null)
+            remoteServices.TryGetValue(remoteServiceGuid, out var serviceToForget);
+            if (serviceToForget == null)
             {
                 return;
             }
 
-            if (CanServiceBeForgotten(forget))
+            if (CanServiceBeForgotten(serviceToForget))
             {
                 // The service is dropped from the cache right away. It leaves memory when the
                 // immediate reinitialization runs.
-                Cache.ForgetServices(PermanentVault, forget);
-                lock (servicesToForget) servicesToForget.Add(forget);
+                Cache.ForgetServices(PermanentVault, serviceToForget);
+                lock (servicesToForget) servicesToForget.Add(serviceToForget);
 
                 ScheduleReinitialization(0 /* delay seconds */);
             }

@@ -11,7 +11,7 @@ namespace CyviRel {
   {
     static readonly string __ServiceName = "CyviRel.IRPCGroundLink";
 
-    static readonly grpc::Marshaller<global::CyviRel.GroundLinkMessage> __Marshaller_CyviRel_GroundLinkMessage = grpc::Marshallers.Create(__esfv => global::Google.Protobuf.MessageExtensions.ToByteArray(__esfv), global::CyviRel.GroundLinkMessage.Parser.ParseFrom);
+    static readonly grpc::Marshaller<global::CyviRel.GroundLinkMessage> __Marshaller_CyviRel_GroundLinkMessage = grpc::Marshallers.Create((arg) => global::Google.Protobuf.MessageExtensions.ToByteArray(arg), global::CyviRel.GroundLinkMessage.Parser.ParseFrom);
 
     static readonly grpc::Method<global::CyviRel.GroundLinkMessage, global::CyviRel.GroundLinkMessage> __Method_OpenGroundLinkChannel = new grpc::Method<global::CyviRel.GroundLinkMessage, global::CyviRel.GroundLinkMessage>(
         grpc::MethodType.DuplexStreaming,

@@ -42,7 +42,7 @@ namespace CyviRel.Common.Settings
 
 			foreach (SettingsGroup groupId in supportedSettingGroups.Keys)
 			{
-				string mstrJsonSettings = "{}";
+				string jsonSettings = "{}";
 				if (vault.SessionInfo.ServerVaultCapabilities.SettingsManagerSupported)
 				{
 					var groupDefinition = supportedSettingGroups[groupId];
@@ -57,12 +57,12 @@ namespace CyviRel.Common.Settings
 					{
 						vaultNamedValues[nvt].Add(@namespace, vault.NamedValueStorageOperations.GetNamedValues(nvt, @namespace));
 					}
-					mstrJsonSettings = vaultNamedValues[nvt][@namespace][key]?.ToString();
+					jsonSettings = vaultNamedValues[nvt][@namespace][key]?.ToString();
 				}
 
-				if (mstrJsonSettings != null)
+				if (jsonSettings != null)
 				{
-					SetSettingsIntoCache(groupId, mstrJsonSettings);
+					SetSettingsIntoCache(groupId, jsonSettings);
 				}
 			}
 			// Release current configuration named values
@@ -75,13 +75,13 @@ namespace CyviRel.Common.Settings
 		/// </summary>
 		public void LoadSettingsFromVault(MFAPI.Vault vault, SettingsGroup groupid)
 		{
-			string mstrJsonSettings = "";
+			string jsonSettings = "";
 
 			if (vault.SessionInfo.ServerVaultCapabilities.SettingsManagerSupported)
 			{
 				if (groupid == SettingsGroup.Client)
 				{
-					mstrJsonSettings = vault.ExtensionMethodOperations.ExecuteVaultExtensionMethod("CyviRel.VaultSettings.BuiltInVaultExtensionMethod", "[\"VaultSettings\",\"GetClientConfiguration\"]");
+					jsonSettings = vault.ExtensionMethodOperations.ExecuteVaultExtensionMethod("CyviRel.VaultSettings.BuiltInVaultExtensionMethod", "[\"VaultSettings\",\"GetClientConfiguration\"]");
 				}
 				else if (supportedSettingGroups.ContainsKey(groupid))
 				{
@@ -89,13 +89,13 @@ namespace CyviRel.Common.Settings
 					MFAPI.MFNamedValueType nvt = groupDefinition.Nvt;
 					string @namespace = groupDefinition.Namespace;
 					string key = groupDefinition.Key;
-					mstrJsonSettings = vault.NamedValueStorageOperations.GetNamedValues(nvt, @namespace)[key]?.ToString();
+					jsonSettings = vault.NamedValueStorageOperations.GetNamedValues(nvt, @namespace)[key]?.ToString();
 				}
 			}
 
-			if (!string.IsNullOrEmpty(mstrJsonSettings))
+			if (!string.IsNullOrEmpty(jsonSettings))
 			{
-				SetSettingsIntoCache(groupid, mstrJsonSettings);
+				SetSettingsIntoCache(groupid, jsonSettings);
 			}
 		}
 	}

@@ -34,33 +34,33 @@ namespace CyviRel.Common.Settings
 		public void LoadSettingsFromVault(CyviRelAPI.Vault vault)
 		{
 			// Cache named values
-			var vaultSettings = new Dictionary<CyviRelAPI.MFNamedValueType, Dictionary<string, CyviRelAPI.NamedValues>>();
+			var vaultNamedValues = new Dictionary<CyviRelAPI.MFNamedValueType, Dictionary<string, CyviRelAPI.NamedValues>>();
 
-			foreach (SettingsGroup keygroup in supportedSettingGroups.Keys)
+			foreach (SettingsGroup groupId in supportedSettingGroups.Keys)
 			{
-				var nvt = supportedSettingGroups[keygroup].Nvt;
-				var ns = supportedSettingGroups[keygroup].Namespace;
-				var key = supportedSettingGroups[keygroup].Key;
+				var nvt = supportedSettingGroups[groupId].Nvt;
+				var ns = supportedSettingGroups[groupId].Namespace;
+				var key = supportedSettingGroups[groupId].Key;
 
-				if (!vaultSettings.ContainsKey(nvt))
+				if (!vaultNamedValues.ContainsKey(nvt))
 				{
-					vaultSettings.Add(nvt, new Dictionary<string, CyviRelAPI.NamedValues>());
+					vaultNamedValues.Add(nvt, new Dictionary<string, CyviRelAPI.NamedValues>());
 				}
-				if (!vaultSettings[nvt].ContainsKey(ns))
+				if (!vaultNamedValues[nvt].ContainsKey(ns))
 				{
-					vaultSettings[nvt].Add(ns, vault.NamedValueStorageOperations.GetNamedValues(nvt, ns));
+					vaultNamedValues[nvt].Add(ns, vault.NamedValueStorageOperations.GetNamedValues(nvt, ns));
 				}
 
 
-				string keyValue = vaultSettings[nvt][ns][key]?.ToString();
+				string keyValue = vaultNamedValues[nvt][ns][key]?.ToString();
 
 				if (keyValue != null)
 				{
-					SetSettingsIntoCache(keygroup, keyValue);
+					SetSettingsIntoCache(groupId, keyValue);
 				}
 			}
 
-			vaultSettings.Clear();
+			vaultNamedValues.Clear();
 		}
 
 		public void LoadSettingsFromVault(CyviRelAPI.Vault vault, SettingsGroup groupid)
@@ -72,9 +72,9 @@ namespace CyviRel.Common.Settings
 				var ns = supportedSettingGroups[groupid].Namespace;
 				var key = supportedSettingGroups[groupid].Key;
 
-				var NVs = vault.NamedValueStorageOperations.GetNamedValues(nvt, ns);
+				var namedValues = vault.NamedValueStorageOperations.GetNamedValues(nvt, ns);
 
-				var settings = NVs[key]?.ToString();
+				var settings = namedValues[key]?.ToString();
 				if (settings != null)
 				{
 					SetSettingsIntoCache(groupid, settings);

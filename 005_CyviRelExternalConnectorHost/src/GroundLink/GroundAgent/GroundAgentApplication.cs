@@ -168,11 +168,11 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
 			});
 
 
-			var authenticationData = new DashboardContentCollection();
+			var connectorAppsContent = new DashboardContentCollection();
 			dashboard.Contents.Add(new DashboardPanel
 			{
 				Title = Strings.GroundLink_ProxyConnectorAppsHeader,
-				InnerContent = authenticationData,
+				InnerContent = connectorAppsContent,
 			});
 
 			var incompatibleAppsContent = new DashboardContentCollection();
@@ -248,7 +248,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
 						{
 							Title = statusObj.Name
 						};
-						authenticationData.Add(connectorDashboardPanel);
+						connectorAppsContent.Add(connectorDashboardPanel);
 						var connSection = new DashboardList();
 						bool foundStagedConfig = false;
 						if (statusObj.Connections != null)
@@ -258,11 +258,11 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
 							foreach (var conn in statusObj.Connections.OrderBy(c => c.Value.Name))
 							{
 								var msg = "";
-								var i = new DashboardListItem()
+								var connectionItem = new DashboardListItem()
 								{
 									Title = conn.Value.Name,
 								};
-								connSection.Items.Add(i);
+								connSection.Items.Add(connectionItem);
 
 								if (conn.Value.HasStagedConfig)
 								{
@@ -274,7 +274,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
 									if (msg.Length > 0) { msg += "\n"; }
 									msg += Strings.GroundLink_ConnectionDisabled;
 								}
-								i.InnerContent = new DashboardText(msg);
+								connectionItem.InnerContent = new DashboardText(msg);
 							}
 
 							// A connector with no connections keeps a panel without inner content.
@@ -350,9 +350,9 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
 			}
 
 			// A placeholder panel keeps the connector section from appearing empty.
-			if (authenticationData.Count == 0)
+			if (connectorAppsContent.Count == 0)
 			{
-				authenticationData.Add(new DashboardPanel
+				connectorAppsContent.Add(new DashboardPanel
 				{
 					Title = Strings.GroundLink_NoRepoServices,
 					StatusSummary = new DomainStatusSummary()

@@ -290,8 +290,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
                         //Connections
                         foreach (var connection in si.Connections)
                         {
-                            var json = JObject.Parse(connection.Item1);
-                            var connInfo = json.ToObject<RemoteConnectionInfo>();
+                            var connInfo = JObject.Parse(connection.Item1).ToObject<RemoteConnectionInfo>();
 
                             // A connection whose creation failed is stored with a null connection
                             // object and reported as unable to open sessions.
@@ -492,9 +491,9 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
                 var exceptionTypeStr = JToken.FromObject(ValidationFindingType.Exception).ToString();
                 // The finding type is compared with the JSON form of the enum values, so findings
                 // of type Warning never block staging.
-                var hasError    = findings.FirstOrDefault(el => el.Value<string>("type") == errorTypeStr|| el.Value<string>("type") == exceptionTypeStr);
+                var firstError    = findings.FirstOrDefault(el => el.Value<string>("type") == errorTypeStr|| el.Value<string>("type") == exceptionTypeStr);
 
-                if (hasError != null)
+                if (firstError != null)
                     throw new ApplicationException(ErrorStrings.GroundLink_ValidationErrors);
 
 
@@ -715,16 +714,16 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
         {
             // Load raw template.
             var thisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var str = string.Empty;
+            var promptHtml = string.Empty;
             var resourceName = $"CyviRel.ExternalConnectorHost.UIDashboards.InputPrompt.html";
             using (var reader = new StreamReader( thisAssembly.GetManifestResourceStream( resourceName ) ))
             {
-                str = reader.ReadToEnd();
+                promptHtml = reader.ReadToEnd();
             }
 
             // The template holds the quoted placeholder "%SRCDATA%", which is replaced by the
             // serialized options object, quotes included.
-            str = str.Replace("\"%SRCDATA%\"", JsonConvert.SerializeObject(new InputPromptOptions
+            promptHtml = promptHtml.Replace("\"%SRCDATA%\"", JsonConvert.SerializeObject(new InputPromptOptions
             {
                 Title = Strings.GroundLink_PasswordDialogCaption,
                 Dimensions = new Size(350, 135),
@@ -759,7 +758,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
                 {
                     new ShowModalDashboard
                     {
-                        Content = str
+                        Content = promptHtml
                     }
                 }
             };
@@ -782,13 +781,11 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
                                     Read = method
                                 });
 
-            var command = new ConfigurationDomainCommand
+            return new ConfigurationDomainCommand
             {
                 ID= cmdId,
                 ExtensionMethod = definition,
             };
-
-            return command;
         }
 
         private void AddGroundLinkCommands(IService service, string instance, ref List<IConfigurationDomainCommand> commands)
@@ -801,15 +798,15 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
             string confData;
             bool hasConfiguration = GetStagedConfiguration(service, instance, out confData);
 
-            var sguid = LocalAppContext.Guid.ToString();
-            var rguid = service.Guid.ToString();
+            var applicationGuid = LocalAppContext.Guid.ToString();
+            var serviceGuid = service.Guid.ToString();
 
             var applyMethod = new ExtendedVaultExtensionMethodSource
             {
                 Read = new ExtendedVaultExtensionMethodCall
                 {
-                    ApplicationGuid = sguid,
-                    Service = rguid,
+                    ApplicationGuid = applicationGuid,
+                    Service = serviceGuid,
                     Instance = instance,
                     Method = "GroundApply",
                     Input = null,
@@ -839,8 +836,8 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
             {
                 Read = new ExtendedVaultExtensionMethodCall
                 {
-                    ApplicationGuid = sguid,
-                    Service = rguid,
+                    ApplicationGuid = applicationGuid,
+                    Service = serviceGuid,
                     Instance = instance,
                     Method = "GroundDiscard",
                     Input = null,
@@ -1030,7 +1027,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
         private void SignatureCheck(string filename)
         {
             AppDomain tempDomain = null;
-            Exception res = null;
+            Exception failure = null;
             try
             {
                 // Load dll in a new domain and check 
@@ -1045,19 +1042,19 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
                 // in finally.
                 AppDomain.CurrentDomain.AssemblyResolve += CurrentDomainAssemblyResolve;
 
-                var p = (AssemblyLoader.Tester)
+                var tester = (AssemblyLoader.Tester)
                     tempDomain.CreateInstanceFromAndUnwrap(myLocation, typeof(AssemblyLoader.Tester).FullName);
-                var vpk = p.LoadPublicKey(filename);
+                var filePublicKey = tester.LoadPublicKey(filename);
 
                 // GetCallingAssembly depends on who called this method, so the expected key is
                 // whatever assembly invoked SignatureCheck.
-                var pk = Assembly.GetCallingAssembly().GetName().GetPublicKey();
-                if (!vpk.SequenceEqual(pk))
-                    res = new Exception(ErrorStrings.GroundLink_FileSignatureError);
+                var expectedPublicKey = Assembly.GetCallingAssembly().GetName().GetPublicKey();
+                if (!filePublicKey.SequenceEqual(expectedPublicKey))
+                    failure = new Exception(ErrorStrings.GroundLink_FileSignatureError);
             }
             catch (Exception e)
             {
-                res = e;
+                failure = e;
             }
             finally
             {
@@ -1069,11 +1066,11 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
                 AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomainAssemblyResolve;
             }
 
-            if (res != null)
+            if (failure != null)
             {
-                Logger?.Error(Strings.GroundLink_RemovingInvalidFile, res);
+                Logger?.Error(Strings.GroundLink_RemovingInvalidFile, failure);
                 File.Delete(filename);
-                throw res;
+                throw failure;
             }
         }
 
@@ -1130,7 +1127,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
             }
         }
 
-        private void OnCloudAgentDisonnected( object sender, EventArgs args )
+        private void OnCloudAgentDisconnected( object sender, EventArgs args )
         {
             this.UninitializeRemoteApp();
             this.remoteServerAccessHandle = null;
@@ -1189,7 +1186,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
             }
 
             this.remotingClient.Connected += this.OnCloudAgentConnected;
-            this.remotingClient.Disconnected += this.OnCloudAgentDisonnected;
+            this.remotingClient.Disconnected += this.OnCloudAgentDisconnected;
 
             // The channel starts only when the app is supported, enabled and the settings
             // validate.
@@ -1260,9 +1257,9 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
             this.remotingClient.Stop();
 
             // Handlers are detached after Stop so a disconnect raised by stopping still runs
-            // OnCloudAgentDisonnected.
+            // OnCloudAgentDisconnected.
             this.remotingClient.Connected -= this.OnCloudAgentConnected;
-            this.remotingClient.Disconnected -= this.OnCloudAgentDisonnected;
+            this.remotingClient.Disconnected -= this.OnCloudAgentDisconnected;
 
             this.LocalApp?.Uninitialize(operationContext,applicationContext);
         }

@@ -191,7 +191,7 @@ namespace CyviRel.ExternalConnectorHost.GroundLink.GroundAgent
 				connHeaders[CustomHeaders.RemotingServerId] = remotingOps.GetServerIdentity();
 
 				channel.Connect(this.settings, connHeaders);
-				var cloudAgentUri = channel.GetChannelUri() + "/" + "CloudAgent.rem";
+				var cloudAgentUri = channel.GetChannelUri() + "/" + GroundLink.CloudAgent.GroundLinkRemotingServer.CloudAgentUri;
 
 				var agent = remotingOps.CreateRemoteObject<CloudAgent.CloudAgentApplication>(cloudAgentUri);
 				// Connect with a ping
